@@ -1,5 +1,3 @@
-using AK.Wwise;
-using MonoMod.RuntimeDetour.HookGen;
 using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;

@@ -5,10 +5,7 @@ using System.Linq;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Networking;
-using MonoMod.Utils;
 using System.Runtime.CompilerServices;
-using RoR2.DirectorCards;
-using RoR2.Navigation;
 using RoR2.Audio;
 
 namespace MileTix

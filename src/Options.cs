@@ -1,8 +1,6 @@
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
-using Mono.Cecil.Cil;
-using MonoMod.Cil;
 using RiskOfOptions;
 using RiskOfOptions.Options;
 using RiskOfOptions.OptionConfigs;
@@ -10,7 +8,6 @@ using RoR2;
 using System;
 using UnityEngine;
 using UnityEngine.Networking;
-using UnityEngine.Networking.NetworkSystem;
 
 namespace MileTix
 {
