@@ -242,7 +242,7 @@ namespace Example
         /// </summary>
         public static void Main(string[] args)
         {
-            UnityEngine.Random.InitState(1);
+            UnityEngine.Random.InitState(11);
             Host.LoadPlugin(!args.Contains("--no-riskofoptions"));
             Host.LoadGame();
 
