@@ -82,7 +82,7 @@ namespace MileTix
             [
                 new VoiceInfo { sound = Content.CreateAndAddNetworkSoundEventDef("Play_Cynelio_Leave_Pod_1"), approxDuration = 2.6f },
                 new VoiceInfo { sound = Content.CreateAndAddNetworkSoundEventDef("Play_Cynelio_Leave_Pod_2"), approxDuration = 2.5f },
-                new VoiceInfo { sound = Content.CreateAndAddNetworkSoundEventDef("Play_Cynelio_Leave_Pod_2"), approxDuration = 2.6f }
+                new VoiceInfo { sound = Content.CreateAndAddNetworkSoundEventDef("Play_Cynelio_Leave_Pod_3"), approxDuration = 2.6f }
             ];
 
             // This array holds a single line, so any choice from it always yields that line.

@@ -26,6 +26,12 @@ namespace MileTix
         private float timeSinceLastRolledLine;
 
         /// <summary>
+        /// Live controllers that got past Awake's checks. The static handlers are subscribed while
+        /// this is above zero, once for all of them.
+        /// </summary>
+        private static int subscribedControllers;
+
+        /// <summary>
         /// Extra seconds added to a line's approximate duration before another roll is allowed, so
         /// consecutive lines don't overlap.
         /// </summary>
@@ -71,9 +77,9 @@ namespace MileTix
         }
 
         /// <summary>
-        /// The events are static and the handlers are static too, so each live controller adds one
-        /// more subscription of the same handler. Every handler looks up the body's own controller,
-        /// so a handler runs once per live controller per event.
+        /// The events are static and the handlers are static too, so the first live controller
+        /// subscribes them for all. Every handler looks up the body's own controller, so a handler
+        /// runs once per event.
         /// </summary>
         private void SubscribeInstanceEvents()
         {
@@ -218,9 +224,8 @@ namespace MileTix
         }
 
         /// <summary>
-        /// Only the server runs a controller. Clients and disabled configs remove it before
-        /// subscribing, which keeps subscribe and unsubscribe balanced, since OnDestroy
-        /// unsubscribes unconditionally.
+        /// Only the server runs a controller. Clients and disabled configs remove it before it is
+        /// counted, and OnDestroy only uncounts a controller whose stopwatches were made.
         /// </summary>
         private void Awake()
         {
@@ -230,7 +235,10 @@ namespace MileTix
                 return;
             }
 
-            SubscribeInstanceEvents();
+            if (subscribedControllers++ == 0)
+            {
+                SubscribeInstanceEvents();
+            }
 
             soundArrayStopwatches = new Dictionary<CynelioVoiceAssets.VoiceInfo[], float>();
             soundArrayMinWait = new Dictionary<CynelioVoiceAssets.VoiceInfo[], float>();
@@ -268,7 +276,10 @@ namespace MileTix
 
         private void OnDestroy()
         {
-            UnsubscribeInstanceEvents();
+            if (soundArrayStopwatches != null && --subscribedControllers == 0)
+            {
+                UnsubscribeInstanceEvents();
+            }
         }
 
         private void Update()

@@ -109,9 +109,10 @@ namespace MileTix.Tests
         }
 
         [Fact]
-        public void AShrineSuccessAfterFailuresOnlyEndsTheStreak()
+        public void AShrineSuccessAfterFailuresOnlyEndsTheStreakWithAnotherWearerAlive()
         {
             var body = Spawn(Host.SkinToken);
+            Spawn(Host.SkinToken);
             Host.RunFrames(21f);
             Host.Play("shrine-fail", body);
             Host.Play("shrine-fail", body);
