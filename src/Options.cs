@@ -67,8 +67,7 @@ namespace MileTix
         /// </summary>
         private static void RoOInit()
         {
-            ConfigEntry<float> configEntryCopy = cynelioVoiceVolume;
-            ModSettingsManager.AddOption(new StepSliderOption(configEntryCopy, new StepSliderConfig { min = 0f, max = 2f, increment = 0.01f }));
+            ModSettingsManager.AddOption(new StepSliderOption(cynelioVoiceVolume, new StepSliderConfig { min = 0f, max = 2f, increment = 0.01f }));
             ModSettingsManager.AddOption(new CheckBoxOption(playVoicelines, new CheckBoxConfig()));
             ModSettingsManager.SetModDescription("Config options relating to the MileTix skin mod.");
             ModSettingsManager.SetModIcon(MileTixPlugin.assetBundle.LoadAsset<Sprite>("Assets\\SkinMods\\MileTix\\Icons\\DefMileTixIcon.png"));
