@@ -829,7 +829,7 @@ namespace MileTix
                 var _renderers = _gameObject.GetComponentsInChildren<Renderer>(true);
                 var _lights = _gameObject.GetComponentsInChildren<Light>(true);
 
-                var skin = ScriptableObject.CreateInstance<SkinDef>(); ;
+                var skin = ScriptableObject.CreateInstance<SkinDef>();
                 var skinParams = ScriptableObject.CreateInstance<SkinDefParams>();
                 skin.skinDefParams = skinParams;
                 
@@ -840,7 +840,7 @@ namespace MileTix
                     skin.icon = assetBundle.LoadAsset<Sprite>("Assets\\SkinMods\\MileTix\\Icons\\DefMileTixIcon.png");
                 });
                 skin.name = skinName;
-                skin.nameToken = $"JALLANOR_SKIN_DEFMILETIX_NAME";
+                skin.nameToken = "JALLANOR_SKIN_DEFMILETIX_NAME";
                 skin.rootObject = _gameObject;
                 TryCatchThrow("Base Skins", () => {
                     // The game's first skin is used as the base, so this assumes the controller
